@@ -294,7 +294,7 @@ namespace ShortcutToolkit.Services
             }
         }
 
-        private static string PickHost(ServerEntry s)
+        internal static string PickHost(ServerEntry s)
         {
             var ex = s.Extra ?? new Dictionary<string, object>();
             var isNetcom = ex.ContainsKey("defaultLine")
@@ -303,7 +303,7 @@ namespace ShortcutToolkit.Services
             return s.Host ?? "";
         }
 
-        private static (bool ok, string error) ProbeTcp(string host, int port, int timeoutMs)
+        internal static (bool ok, string error) ProbeTcp(string host, int port, int timeoutMs)
         {
             try
             {

@@ -88,11 +88,11 @@ namespace ShortcutToolkit.Services
             if (s.Password != null && s.Password.StartsWith("enc1:"))
                 s.Password = Decrypt(s.Password.Substring(5));
         }
-        private static string Encrypt(string plain)
+        internal static string Encrypt(string plain, byte[] key = null)
         {
             using (var aes = System.Security.Cryptography.Aes.Create())
             {
-                aes.Key = GetCryptoKey();
+                aes.Key = key ?? GetCryptoKey();
                 aes.GenerateIV();
                 using (var enc = aes.CreateEncryptor())
                 {
@@ -103,7 +103,7 @@ namespace ShortcutToolkit.Services
             }
         }
 
-        private static string Decrypt(string payload)
+        internal static string Decrypt(string payload, byte[] key = null)
         {
             var parts = payload.Split(new[] { ':' });
             if (parts.Length != 2) return "";
@@ -111,7 +111,7 @@ namespace ShortcutToolkit.Services
             var data = HexToBytes(parts[1]);
             using (var aes = System.Security.Cryptography.Aes.Create())
             {
-                aes.Key = GetCryptoKey();
+                aes.Key = key ?? GetCryptoKey();
                 aes.IV = iv;
                 using (var dec = aes.CreateDecryptor())
                     return Encoding.UTF8.GetString(dec.TransformFinalBlock(data, 0, data.Length));

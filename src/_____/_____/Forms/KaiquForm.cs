@@ -520,10 +520,10 @@ namespace ShortcutToolkit.Forms
                 {
                     if (LfKaiquService.IsLfEngine(EffectiveEngine()))
                     {
-                        var lfPlans = LfKaiquPortService.PlanZones(start, row.Index + 1, (int)_runGateCount.Value, _reserved.Text, null);
-                        if (lfPlans != null && lfPlans.Count > row.Index)
+                        var lfPlans = LfKaiquPortService.PlanZones(start, 1, (int)_runGateCount.Value, _reserved.Text, null);
+                        if (lfPlans != null && lfPlans.Count > 0)
                         {
-                            var lfPlan = lfPlans[row.Index];
+                            var lfPlan = lfPlans[0];
                             row.Tag = lfPlan;
                             row.Cells["ports"].Value = LfPortSummary(lfPlan);
                             row.Cells["status"].Value = lfPlan.StatusText;
