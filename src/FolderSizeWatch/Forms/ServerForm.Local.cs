@@ -67,6 +67,8 @@ namespace ShortcutToolkit.Forms {
             EventHandler show = (sender, __) => {
                 bool c = sender == cloud;
                 _cloudContentPanel.Visible = c; _localContentPanel.Visible = !c;
+                // Mono 的 TableLayoutPanel 把同一格让给排在前面的控件（不论是否可见），所以把当前页放到最前。
+                _localContentPanel.Parent?.Controls.SetChildIndex(c ? _cloudContentPanel : _localContentPanel, 0);
                 local.BackColor = c ? UiTheme.Surface : UiTheme.Accent; local.ForeColor = c ? TextColor : Color.White;
                 cloud.BackColor = c ? UiTheme.Accent : UiTheme.Surface; cloud.ForeColor = c ? Color.White : TextColor;
             };

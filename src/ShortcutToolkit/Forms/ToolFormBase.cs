@@ -6,8 +6,6 @@ namespace ShortcutToolkit.Forms
     /// <summary>两个工具窗口的公共基类：标题、尺寸、字体和配色。</summary>
     public class ToolFormBase : Form
     {
-        public ToolFormBase() : this("", new Size(800, 600)) { }
-
         public ToolFormBase(string title, Size size)
         {
             Text = title;

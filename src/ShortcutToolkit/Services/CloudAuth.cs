@@ -27,7 +27,6 @@ namespace ShortcutToolkit.Services
     public class AuditLogPage
     {
         public List<AuditLogItem> items;
-        public int total;
     }
 
     /// <summary>云端账号：登录、退出、登录历史；所有请求为 JSON over HTTP，错误以 (false, 信息) 返回。</summary>
