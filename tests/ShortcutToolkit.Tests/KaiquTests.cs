@@ -116,10 +116,10 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void LfPlansMoveByThousandAndFailPastLastPort()
+        public void LfPlansMoveByThousandOnAnyMappedPortAndFailPastLastPort()
         {
             var log = new List<string>();
-            var plans = LfKaiquPortService.PlanZones(41000, 2, 2, "42500", log.Add);
+            var plans = LfKaiquPortService.PlanZones(41000, 2, 2, "42601", log.Add, KaiquPortService.ParseTemplate(Template));
             Assert.Equal(new[] { 41000, 43000 }, plans.Select(p => p.BasePort));
             var q = plans[1].Ports;
             Assert.Equal(new[] { 43100, 43200, 43201, 43700, 43600 }, new[] { q.SelGateGatePort, q.RunGateGatePorts[0], q.RunGateGatePorts[1], q.M2GatePort, q.DbServerPort });
@@ -128,19 +128,28 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void LfBatchSkipsBigResourcesAndWritesSetupAndRunGates()
+        public void LfBatchWritesPlannedPortsInSeparateBlocksSkipsBigResourcesAndWritesSetup()
         {
-            var dir = Path.Combine(TempDir(), "z2");
-            var plans = LfKaiquPortService.PlanZones(51000, 2, 2, "", null);
-            var job = new KaiquJob { ZoneName = "LF02区", TargetDir = dir, ZoneIndex = 1, SkipBigResources = true, MaxOnline = 3000, AutoStartDelay = 120, ServerIp = "127.0.0.3" };
-            Assert.Equal(1, LfKaiquService.RunBatch(new List<KaiquJob> { job }, plans, Template, false, null).Done);
-            Assert.False(File.Exists(Path.Combine(dir, "Data", "Prguse.wil")));
-            var setup = Read(Path.Combine(dir, "Mir200", "!Setup.txt"));
+            var root = TempDir();
+            var plans = LfKaiquPortService.PlanZones(51000, 2, 2, "", null, KaiquPortService.ParseTemplate(Template));
+            var jobs = plans.Select((p, i) => new KaiquJob { ZoneName = "LF区", TargetDir = Path.Combine(root, "z" + i), ZoneIndex = i, LoginListPort = p.BasePort,
+                SkipBigResources = true, MaxOnline = 3000, AutoStartDelay = 120, ServerIp = "127.0.0.3" }).ToList();
+            Assert.Equal(2, LfKaiquService.RunBatch(jobs, plans, Template, false, null).Done);
+            var zones = jobs.Select(j => KaiquPortService.ParseTemplate(j.TargetDir)).ToList();
+            Assert.Empty(zones[0].AllPorts.Intersect(zones[1].AllPorts));
+            Assert.All(zones[1].AllPorts, p => Assert.InRange(p, 52000, 52999));
+            Func<string, int> port = k => zones[1].Entries.Single(e => e.Dir + "/" + e.Key == k).Port;
+            var q = plans[1].Ports;
+            Assert.Equal(new[] { 52000, q.SelGateGatePort, q.RunGateGatePorts[0], q.RunGateGatePorts[1], q.M2GatePort, q.M2GatePort, q.DbServerPort, q.DbServerPort },
+                new[] { "LoginGate/GatePort", "SelGate/GatePort", "RunGate/GatePort1", "RunGate/GatePort2", "Mir200/GatePort", "RunGate/ServerPort", "DBServer/ServerPort", "Mir200/DBPort" }.Select(port));
+            Assert.Equal(port("LoginSrv/ServerPort"), port("Mir200/IDSPort"));
+            Assert.Equal(port("LoginSrv/GatePort"), port("LoginGate/ServerPort"));
+            Assert.Equal(port("DBServer/GatePort"), port("SelGate/ServerPort"));
+            Assert.False(File.Exists(Path.Combine(jobs[1].TargetDir, "Data", "Prguse.wil")));
+            var setup = Read(Path.Combine(jobs[1].TargetDir, "Mir200", "!Setup.txt"));
             Assert.Contains("UserFull=3000", setup);
             Assert.Contains("AutoStartDelayTime=180", setup);
-            var rg = Read(Path.Combine(dir, "RunGate", "Config.ini"));
-            Assert.Contains("GateCount=2\nGatePort1=52200\nGatePort2=52201", rg.Replace("\r", ""));
-            Assert.Contains("GatePort=52000", Read(Path.Combine(dir, "LoginGate", "Config.ini")));
+            Assert.Contains("GateCount=2", Read(Path.Combine(jobs[1].TargetDir, "RunGate", "Config.ini")));
         }
 
         [Fact]

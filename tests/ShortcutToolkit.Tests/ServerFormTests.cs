@@ -56,20 +56,24 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void OnlineCheckMarksListenerOnlineAndClosedPortOffline()
+        public void OnlineCheckMarksListenerOnlineAndClosedPortOfflineAndKeepsSelection()
         {
             var listener = Listen();
-            var up = new ServerEntry { Host = "127.0.0.1", Port = listener.Port(), Proto = "ssh" };
-            var down = new ServerEntry { Host = "127.0.0.1", Port = FreePort(), Proto = "ssh" };
+            var up = new ServerEntry { Id = "up", Host = "127.0.0.1", Port = listener.Port(), Proto = "ssh" };
+            var down = new ServerEntry { Id = "down", Host = "127.0.0.1", Port = FreePort(), Proto = "ssh" };
+            ServerStorage.Save(new List<ServerEntry> { up, down });
             using (var f = new ServerForm())
             {
                 f.Show();
+                var list = Get<ListView>(f, "_list");
+                list.Items[1].Selected = true;
                 Call(f, "RefreshOnlineAsync", new List<ServerEntry> { up, down }, "检测完成。", false);
                 var status = Get<Dictionary<string, string>>(f, "_status");
                 PumpUntil(() => status.Count == 2);
                 Assert.Equal("在线", status[up.Id]);
                 Assert.Equal("离线", status[down.Id]);
                 Assert.Contains("检测完成。 在线 1，离线 1", Get<Label>(f, "_statusLabel").Text);
+                Assert.Equal("down", ((ServerEntry)list.SelectedItems.Cast<ListViewItem>().Single().Tag).Id);
             }
             listener.Stop();
         }

@@ -21,6 +21,8 @@ namespace ShortcutToolkit.Forms {
         private TextBox _cloudEmailTb, _cloudPwdTb;
         private Label _cloudStatusLabel, _cloudUserLabel;
         private FlowLayoutPanel _cloudLoginBar, _cloudUserBar;
+        private readonly List<string> _adsTexts = new List<string>();
+        private int _adsIndex;
 
         private void BuildCloudPanel() {
             _cloudSync = new CloudSync(_cloudAuth);
@@ -99,6 +101,7 @@ namespace ShortcutToolkit.Forms {
             var timer = new Timer { Interval = _adsRefreshMs };
             timer.Tick += (_, __) => LoadAds(timer);
             _adsMarquee.Click += (_, __) => { try { Process.Start(new ProcessStartInfo(_adsLink) { UseShellExecute = true }); } catch { } };
+            _adsMarquee.Passed += (_, __) => ShowAd(_adsIndex + 1);
             FormClosed += (_, __) => timer.Dispose();
             LoadAds(timer);
         }
@@ -111,14 +114,22 @@ namespace ShortcutToolkit.Forms {
             var items = r.ok ? (r.res["items"] as JArray)?.Where(a => !Net35.IsWhite((string)a["text"])).ToList() : null;
             if (items != null && items.Count > 0) {
                 _adsLinks.Clear(); _adsLinks.AddRange(items.Select(a => (string)a["link"] ?? ""));
-                _adsLink = _adsLinks.FirstOrDefault(l => !Net35.IsWhite(l)) ?? _fallbackAdsLink;
-                _adsMarquee.MarqueeText = Net35.Join("        ", items.Select(a => (string)a["text"]));
+                _adsTexts.Clear(); _adsTexts.AddRange(items.Select(a => (string)a["text"]));
+                ShowAd(0);
                 timer.Interval = _adsRefreshMs;
             } else {
-                _adsMarquee.MarqueeText = _fallbackAdsText; _adsLink = _fallbackAdsLink;
+                _adsTexts.Clear(); _adsMarquee.MarqueeText = _fallbackAdsText; _adsLink = _fallbackAdsLink;
                 timer.Interval = r.ok ? _adsRefreshMs : _adsRetryMs;
             }
             timer.Start();
+        }
+
+        // 一次滚动一条公告，点击打开正在显示的那条的链接；滚出后换下一条。
+        private void ShowAd(int i) {
+            if (_adsTexts.Count == 0) return;
+            _adsIndex = i % _adsTexts.Count;
+            _adsMarquee.MarqueeText = _adsTexts[_adsIndex];
+            _adsLink = Net35.IsWhite(_adsLinks[_adsIndex]) ? _fallbackAdsLink : _adsLinks[_adsIndex];
         }
     }
 }

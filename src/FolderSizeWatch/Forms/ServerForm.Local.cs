@@ -95,12 +95,13 @@ namespace ShortcutToolkit.Forms {
         }
 
         private void RefreshList() {
+            var keep = Sel?.Id;
             _list.BeginUpdate(); _list.Items.Clear();
             if (_unlocked) foreach (var s in _servers) {
                 string st; int ms;
                 _list.Items.Add(new ListViewItem(new[] { s.Host ?? "", s.PortStr, s.Proto ?? "", s.User ?? "",
                     _status.TryGetValue(s.Id, out st) ? st : "未检测", _latency.TryGetValue(s.Id, out ms) ? ms + " ms" : "" }) {
-                    Tag = s, ForeColor = st == "离线" ? Color.Firebrick : TextColor });
+                    Tag = s, ForeColor = st == "离线" ? Color.Firebrick : TextColor }).Selected = s.Id == keep;
             }
             _list.EndUpdate();
         }
@@ -198,7 +199,7 @@ namespace ShortcutToolkit.Forms {
                 else if (s.Proto == "ftp")  RemoteService.LaunchFtp(s);
                 else if (s.Proto == "sftp") RemoteService.LaunchSftp(s);
                 else                        RemoteService.LaunchSsh(s);
-                _statusLabel.Text = "已发起连接: " + s.Host + ":" + s.PortStr;
+                _statusLabel.Text = "已发起连接: " + RdpBatchManager.PickHost(s) + ":" + s.PortStr;
             } catch (Exception ex) { MessageBox.Show(this, ex.Message, "连接失败"); }
         }
 

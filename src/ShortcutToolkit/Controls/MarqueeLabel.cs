@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -8,13 +9,21 @@ namespace ShortcutToolkit.Controls
     {
         private readonly Timer _timer = new Timer { Interval = 30 };
         private string _text = "";
-        private float _offset;
+        private float _offset, _textWidth;
+
+        /// <summary>文字整段滚出左边、从右边重新开始时。</summary>
+        public event EventHandler Passed;
 
         public MarqueeLabel()
         {
             DoubleBuffered = true;
             Cursor = Cursors.Hand;
-            _timer.Tick += (_, __) => { _offset -= 1.5f; Invalidate(); };
+            _timer.Tick += (_, __) =>
+            {
+                _offset -= 1.5f;
+                if (_offset < -_textWidth) { _offset = Width; Passed?.Invoke(this, EventArgs.Empty); }
+                Invalidate();
+            };
             _timer.Start();
         }
 
@@ -27,8 +36,7 @@ namespace ShortcutToolkit.Controls
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            float w = e.Graphics.MeasureString(_text, Font).Width;
-            if (_offset < -w) _offset = Width;
+            _textWidth = e.Graphics.MeasureString(_text, Font).Width;
             using (var b = new SolidBrush(ForeColor))
                 e.Graphics.DrawString(_text, Font, b, _offset, (Height - Font.Height) / 2f);
         }

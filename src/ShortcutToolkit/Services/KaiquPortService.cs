@@ -14,6 +14,8 @@ namespace ShortcutToolkit.Services
         /// <summary>LoginGate 面向客户端的端口（GatePort）。</summary>
         public int LoginListPort;
         public List<int> AllPorts = new List<int>();
+        /// <summary>每个端口项：所在目录、键名、端口。</summary>
+        public List<(string Dir, string Key, int Port)> Entries = new List<(string, string, int)>();
     }
 
     public class KaiquPortPlan
@@ -61,13 +63,15 @@ namespace ShortcutToolkit.Services
             var set = new MirPortSet();
             foreach (var f in ConfigFiles(dir))
             {
-                bool loginGate = string.Equals(Path.GetFileName(Path.GetDirectoryName(f)), "LoginGate", StringComparison.OrdinalIgnoreCase);
+                var program = Path.GetFileName(Path.GetDirectoryName(f));
+                bool loginGate = string.Equals(program, "LoginGate", StringComparison.OrdinalIgnoreCase);
                 foreach (var line in File.ReadAllLines(f, Gbk))
                 {
                     var m = KeyValue.Match(line);
                     int port;
                     if (!m.Success || !TryPort(m, out port)) continue;
                     if (!set.AllPorts.Contains(port)) set.AllPorts.Add(port);
+                    set.Entries.Add((program, m.Groups[2].Value, port));
                     if (loginGate && set.LoginListPort == 0 && string.Equals(m.Groups[2].Value, "GatePort", StringComparison.OrdinalIgnoreCase))
                         set.LoginListPort = port;
                 }

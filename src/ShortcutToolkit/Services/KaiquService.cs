@@ -62,10 +62,10 @@ namespace ShortcutToolkit.Services
                 }
                 try
                 {
-                    var lf = lfPlans == null ? null : LfKaiquService.PortsOf(lfPlans[job.ZoneIndex], job);
-                    int delta = (lf == null ? job.LoginListPort : lf.LoginGatePort) - tpl.LoginListPort;
+                    var lf = lfPlans == null ? null : LfKaiquService.PortsOf(lfPlans[job.ZoneIndex], job, tpl);
+                    int delta = job.LoginListPort - tpl.LoginListPort;
                     CopyDir(template, job.TargetDir, lf != null && job.SkipBigResources);
-                    RewriteConfigs(job.TargetDir, delta, job.ZoneName, job.ServerIp);
+                    RewriteConfigs(job.TargetDir, p => lf == null || !lf.Map.ContainsKey(p) ? p + delta : lf.Map[p], job.ZoneName, job.ServerIp);
                     if (lf != null) LfKaiquService.ApplySettings(job, lf);
                     log?.Invoke(string.Format("{0}：已生成 {1}，登录端口 {2}", job.ZoneName, job.TargetDir, tpl.LoginListPort + delta));
                     r.Done++;
@@ -91,8 +91,8 @@ namespace ShortcutToolkit.Services
                 CopyDir(d, Path.Combine(dst, Path.GetFileName(d)), skipBig);
         }
 
-        /// <summary>端口项加上 delta，ServerName 写区名，网关与 LoginSrv 的 PublicAddr 写区服 IP。</summary>
-        private static void RewriteConfigs(string dir, int delta, string zoneName, string ip)
+        /// <summary>端口项按 newPort 改写，ServerName 写区名，网关与 LoginSrv 的 PublicAddr 写区服 IP。</summary>
+        private static void RewriteConfigs(string dir, Func<int, int> newPort, string zoneName, string ip)
         {
             foreach (var f in KaiquPortService.ConfigFiles(dir))
             {
@@ -104,7 +104,7 @@ namespace ShortcutToolkit.Services
                     if (!m.Success) continue;
                     string key = m.Groups[2].Value, value;
                     int port;
-                    if (KaiquPortService.TryPort(m, out port)) value = (port + delta).ToString();
+                    if (KaiquPortService.TryPort(m, out port)) value = newPort(port).ToString();
                     else if (string.Equals(key, "ServerName", StringComparison.OrdinalIgnoreCase)) value = zoneName;
                     else if (publicCfg && string.Equals(key, PublicAddrKey, StringComparison.OrdinalIgnoreCase)) value = ip;
                     else continue;

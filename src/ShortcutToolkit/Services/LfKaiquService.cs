@@ -19,10 +19,11 @@ namespace ShortcutToolkit.Services
             return KaiquService.RunJobs(jobs, template, overwrite, log, null, plans);
         }
 
-        /// <summary>行上没有 LF 规划时（如切换引擎前增加的行），按该行登录端口为基准计算。</summary>
-        internal static LfZonePorts PortsOf(LfZonePlan plan, KaiquJob job)
+        /// <summary>按该行登录端口（基准）和模板算出本区端口；行上的 LF 规划是同一基准时沿用它的 RunGate 通道数。</summary>
+        internal static LfZonePorts PortsOf(LfZonePlan plan, KaiquJob job, MirPortSet tpl)
         {
-            return plan.BasePort > 0 ? plan.Ports : LfKaiquPortService.PortsFor(job.LoginListPort, job.RunGateCount);
+            int gates = plan.BasePort == job.LoginListPort ? plan.Ports.RunGateGatePorts.Length : job.RunGateCount;
+            return LfKaiquPortService.PortsFor(job.LoginListPort, gates, tpl);
         }
 
         internal static void ApplySettings(KaiquJob job, LfZonePorts ports)

@@ -387,7 +387,7 @@ namespace ShortcutToolkit.Forms
             int start = int.TryParse(_loginPort.Text, out int p) ? p : 7000;
             if (LfKaiquService.IsLfEngine(EffectiveEngine()))
             {
-                var lfPlans = LfKaiquPortService.PlanZones(start, _batchGrid.Rows.Count, (int)_runGateCount.Value, _reserved.Text, Log);
+                var lfPlans = LfKaiquPortService.PlanZones(start, _batchGrid.Rows.Count, (int)_runGateCount.Value, _reserved.Text, Log, _templatePorts);
                 if (lfPlans == null) { Log("LF 端口规划失败：起始端口过大或无可避让端口。"); return; }
                 for (int i = 0; i < _batchGrid.Rows.Count; i++)
                 {
@@ -454,7 +454,7 @@ namespace ShortcutToolkit.Forms
 
             if (LfKaiquService.IsLfEngine(EffectiveEngine()))
             {
-                var lfPlans = LfKaiquPortService.PlanZones(start, next + 1, (int)_runGateCount.Value, _reserved.Text, Log);
+                var lfPlans = LfKaiquPortService.PlanZones(start, next + 1, (int)_runGateCount.Value, _reserved.Text, Log, _templatePorts);
                 if (lfPlans == null) { Log("LF 端口规划失败：起始端口过大或无可避让端口。"); return; }
                 var lfPlan = lfPlans[next];
                 var lfIdx = _batchGrid.Rows.Add(zone, path, lfPlan.BasePort, LfPortSummary(lfPlan),
@@ -520,11 +520,12 @@ namespace ShortcutToolkit.Forms
                 {
                     if (LfKaiquService.IsLfEngine(EffectiveEngine()))
                     {
-                        var lfPlans = LfKaiquPortService.PlanZones(start, 1, (int)_runGateCount.Value, _reserved.Text, null);
+                        var lfPlans = LfKaiquPortService.PlanZones(start, 1, (int)_runGateCount.Value, _reserved.Text, null, _templatePorts);
                         if (lfPlans != null && lfPlans.Count > 0)
                         {
                             var lfPlan = lfPlans[0];
                             row.Tag = lfPlan;
+                            row.Cells["login"].Value = lfPlan.BasePort;
                             row.Cells["ports"].Value = LfPortSummary(lfPlan);
                             row.Cells["status"].Value = lfPlan.StatusText;
                             Log(string.Format("{0}: 基准端口 {1} => {2}", row.Cells["zone"].Value, start, lfPlan.StatusText));
@@ -620,7 +621,7 @@ namespace ShortcutToolkit.Forms
                         plans.Add(row.Tag as LfZonePlan ?? new LfZonePlan());
                     if (plans.Count < jobs.Count)
                     {
-                        var recalc = LfKaiquPortService.PlanZones(jobs[0].LoginListPort, jobs.Count, (int)_runGateCount.Value, _reserved.Text, Log);
+                        var recalc = LfKaiquPortService.PlanZones(jobs[0].LoginListPort, jobs.Count, (int)_runGateCount.Value, _reserved.Text, Log, _templatePorts);
                         if (recalc == null) { Log("LF 端口规划失败：起始端口过大或无可避让端口。"); return; }
                         plans = recalc;
                     }
