@@ -40,6 +40,7 @@ namespace ShortcutToolkit.Tests
                 Assert.Contains("username:s:admin", rdp);
                 Assert.Contains("screen mode id:i:2", rdp);
                 Assert.Contains("password 51:b:", rdp);
+                Assert.Contains("authentication level:i:2", rdp);
                 WaitFor(() => Started("mstsc.exe").Length == 1);
                 Assert.Contains("[" + file + "]", Started("mstsc.exe")[0]);
                 Assert.False(p.HasExited);
@@ -60,11 +61,12 @@ namespace ShortcutToolkit.Tests
             Assert.EndsWith("args: [ftp://up@box:21/]", Started("explorer.exe")[0]);
         }
 
-        private (RdpBatchManager.BatchTask task, List<string> failed, List<string> finished, List<string> progress) Batch(int port, int count, int interval)
+        private (RdpBatchManager.BatchTask task, List<string> failed, List<string> finished, List<string> progress) Batch(int port, int count, int interval, bool autoClose = false, string id = null)
         {
             var e = new ServerEntry { Host = "127.0.0.1", Port = port };
+            if (id != null) e.Id = id;
             List<string> failed = new List<string>(), finished = new List<string>(), progress = new List<string>();
-            var r = RdpBatchManager.Start(e, count, interval, false, false, "窗口", new Control(),
+            var r = RdpBatchManager.Start(e, count, interval, autoClose, false, "窗口", new Control(),
                 (t, m) => { lock (progress) progress.Add(m); }, (t, m) => failed.Add(m), (t, m) => finished.Add(m));
             return (r.task, failed, finished, progress);
         }
@@ -89,6 +91,20 @@ namespace ShortcutToolkit.Tests
             Assert.Contains("预检失败", b.failed[0]);
             Thread.Sleep(300);
             Assert.Empty(Started("mstsc.exe"));
+        }
+
+        [Fact]
+        public void AppendDuringAutoCloseWaitIsRefusedNotReportedAsLaunched()
+        {
+            var listener = Listen();
+            var b = Batch(listener.Port(), 1, 300, true);
+            WaitFor(() => { lock (b.progress) return b.progress.Any(m => m.StartsWith("全部 1 个连接已启动")); });
+            var more = Batch(listener.Port(), 2, 300, true, b.task.ServerId);
+            Assert.Contains("无法追加", more.failed.Single());
+            RdpBatchManager.RequestCancel(b.task.ServerId);
+            WaitFor(() => b.finished.Count > 0);
+            Assert.Single(Started("mstsc.exe"));
+            listener.Stop();
         }
 
         [Fact]

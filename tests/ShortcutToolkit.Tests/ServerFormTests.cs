@@ -29,6 +29,22 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
+        public void UnreadableHostsAreNotLostByTheNextSave()
+        {
+            var undecryptable = "enc1:" + new string('0', 32) + ":" + new string('0', 30);
+            File.WriteAllText(AppPaths.ServersPath, "[{\"Id\":\"a\",\"Host\":\"h1\",\"Password\":\"" + undecryptable + "\"}]");
+            var list = ServerStorage.Load();
+            Assert.Equal("h1", list.Single().Host);
+            ServerStorage.Save(list);
+            Assert.Contains(undecryptable, File.ReadAllText(AppPaths.ServersPath));
+
+            File.WriteAllText(AppPaths.ServersPath, "[{\"Id\":\"a\",");
+            Assert.Empty(ServerStorage.Load());
+            ServerStorage.Save(new List<ServerEntry>());
+            Assert.Equal("[{\"Id\":\"a\",", File.ReadAllText(AppPaths.ServersPath + ".bad"));
+        }
+
+        [Fact]
         public void EditDialogRefusesEmptyHostAndSavedHostsShowAfterRestart()
         {
             var dlg = new ServerEditDialog(null, "ssh");

@@ -39,6 +39,7 @@ namespace ShortcutToolkit.Services
         public sealed class BatchTask
         {
             private int _count;
+            private bool _closed;
             public string ServerId = "";
             public string Host = "";
             public int Port = 3389;
@@ -57,9 +58,15 @@ namespace ShortcutToolkit.Services
             {
                 lock (this)
                 {
+                    if (_closed || CancelRequested) return 0;
                     _count = Math.Max(1, Math.Min(50, _count + delta));
                     return _count;
                 }
+            }
+            /// <summary>还有连接待发起时为 true；否则不再接受追加。</summary>
+            public bool HasPending()
+            {
+                lock (this) { _closed = Launched >= _count; return !_closed; }
             }
         }
 
@@ -123,6 +130,11 @@ namespace ShortcutToolkit.Services
                 if (Running.TryGetValue(server.Id, out existing))
                 {
                     var newTotal = existing.AppendCount(count);
+                    if (newTotal == 0)
+                    {
+                        Post(ui, () => onFailed(existing, "当前批量任务已不再发起新连接，无法追加；请等待其结束后重新发起。"));
+                        return (existing, false);
+                    }
                     Post(ui, () => onProgress(existing,
                         string.Format("已追加 {0} 路连接到当前批量任务，当前共 {1} 路。", count, newTotal)));
                     return (existing, true);
@@ -167,7 +179,7 @@ namespace ShortcutToolkit.Services
                 ui_pong(onProgress, string.Format("预检通过（{0}:{1}），开始串行发起连接…", host, port));
                 PurgeOldBatchFiles();
 
-                while (task.Launched < task.Count)
+                while (task.HasPending())
                 {
                     if (task.CancelRequested)
                     {

@@ -26,7 +26,7 @@ namespace ShortcutToolkit.Services
                 "username:s:" + (server.User ?? ""),
                 "screen mode id:i:" + (displayMode == "全屏" ? "2" : "1"),
                 "prompt for credentials:i:0",
-                "authentication level:i:0"
+                "authentication level:i:2"
             };
             if (!string.IsNullOrEmpty(server.Password))
             {

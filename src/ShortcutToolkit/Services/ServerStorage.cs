@@ -58,7 +58,12 @@ namespace ShortcutToolkit.Services
                 foreach (var s in list) DecryptPasswords(s);
                 return list;
             }
-            catch { return new List<ServerEntry>(); }
+            catch
+            {
+                // 读不出的文件另存一份，之后的 Save 不会让它丢失
+                File.Copy(AppPaths.ServersPath, AppPaths.ServersPath + ".bad", true);
+                return new List<ServerEntry>();
+            }
         }
 
         public static void Save(List<ServerEntry> list)
@@ -86,7 +91,8 @@ namespace ShortcutToolkit.Services
         private static void DecryptPasswords(ServerEntry s)
         {
             if (s.Password != null && s.Password.StartsWith("enc1:"))
-                s.Password = Decrypt(s.Password.Substring(5));
+                try { s.Password = Decrypt(s.Password.Substring(5)); }
+                catch { } // 解不开时保留密文，Save 原样写回
         }
         internal static string Encrypt(string plain, byte[] key = null)
         {
