@@ -581,9 +581,9 @@ namespace ShortcutToolkit.Forms
 
         private static string LfPortSummary(LfZonePlan plan)
         {
-            var q = plan.Ports;
-            string rg = q.RunGateGatePorts.Length > 0 ? string.Format("{0}-{1}", q.RunGateGatePorts[0], q.RunGateGatePorts[q.RunGateGatePorts.Length - 1]) : "—";
-            return string.Format("Sel {0} · RG {1} · M2 {2} · DB {3}", q.SelGateGatePort, rg, q.M2GatePort, q.DbServerPort);
+            var ports = plan.Ports;
+            string rg = ports.RunGateGatePorts.Length > 0 ? string.Format("{0}-{1}", ports.RunGateGatePorts[0], ports.RunGateGatePorts[ports.RunGateGatePorts.Length - 1]) : "—";
+            return string.Format("Sel {0} · RG {1} · M2 {2} · DB {3}", ports.SelGateGatePort, rg, ports.M2GatePort, ports.DbServerPort);
         }
 
         private async void RunKaiqu()
@@ -680,12 +680,12 @@ namespace ShortcutToolkit.Forms
 
         private void ExportList()
         {
-            var plans = ReadJobs();
-            if (plans.Count == 0) return;
+            var jobs = ReadJobs();
+            if (jobs.Count == 0) return;
             using (var dlg = new SaveFileDialog { Filter = "分区清单|*.txt|CSV|*.csv", FileName = "开区分区清单_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt" })
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                KaiquService.ExportPlan(dlg.FileName, plans);
+                KaiquService.ExportPlan(dlg.FileName, jobs);
                 Log("分区清单已导出: " + dlg.FileName);
             }
         }

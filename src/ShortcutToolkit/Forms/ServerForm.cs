@@ -313,13 +313,13 @@ namespace ShortcutToolkit.Forms {
                 lv.Columns.Add("备注", 210);
                 foreach (var it in items) {
                     var act = it.action == "login" ? "登录" : (it.action == "register" ? "注册" : (it.action == "device_bind" ? "绑定新设备" : (it.action == "device_verify_toggle" ? "验证开关" : (it.action == "logout" ? "退出登录" : (it.action ?? "操作"))))) ;
-                    var res2 = it.result == "success" ? "成功" : (it.result == "failed" ? "失败" : (it.result == "need_verify" ? "待验证" : (it.result ?? "")));
+                    var resultText = it.result == "success" ? "成功" : (it.result == "failed" ? "失败" : (it.result == "need_verify" ? "待验证" : (it.result ?? "")));
                     string device = Net35.IsWhite(it.device_name) ? "未知设备" : it.device_name.Trim();
                     string os = Net35.IsWhite(it.os_info) ? "" : "（" + it.os_info.Trim() + "）";
                     string note = it.result == "failed" && !Net35.IsWhite(it.fail_reason) ? it.fail_reason.Trim() : "";
                     var lvi = new ListViewItem(it.created_at ?? "");
                     lvi.SubItems.Add(act);
-                    lvi.SubItems.Add(res2);
+                    lvi.SubItems.Add(resultText);
                     lvi.SubItems.Add(device + os);
                     lvi.SubItems.Add(it.ip_address ?? "");
                     lvi.SubItems.Add(note);

@@ -33,7 +33,7 @@ namespace ShortcutToolkit.Services
         private const int AutoSkipDelayMs = 2500;
         private const byte VK_HOME = 0x24;
         private const byte VK_DOWN = 0x28;
-        private const byte VK_RETURN_BYTE = 0x0D;
+        private const byte VK_RETURN = 0x0D;
         private const uint KEYEVENTF_KEYUP = 0x0002;
 
         public sealed class BatchTask
@@ -159,7 +159,7 @@ namespace ShortcutToolkit.Services
             Action<BatchTask, string> onFailed,
             Action<BatchTask, string> onFinished)
         {
-            void ui_pong(Action<BatchTask, string> a, string s)
+            void Report(Action<BatchTask, string> a, string s)
             { Post(ui, () => a(task, s)); }
 
             var host = PickHost(server);
@@ -167,16 +167,16 @@ namespace ShortcutToolkit.Services
             var port = task.Port;
             try
             {
-                ui_pong(onProgress, string.Format("正在预检 {0}:{1} 端口连通性…", host, port));
+                Report(onProgress, string.Format("正在预检 {0}:{1} 端口连通性…", host, port));
                 var probe = ProbeTcp(host, port, 2000);
                 if (!probe.ok)
                 {
-                    ui_pong(onFailed, string.Format(
+                    Report(onFailed, string.Format(
                         "预检失败：{0}:{1} —— {2}\r\n已终止本次批量连接（尚未打开任何窗口）。",
                         host, port, probe.error));
                     return;
                 }
-                ui_pong(onProgress, string.Format("预检通过（{0}:{1}），开始串行发起连接…", host, port));
+                Report(onProgress, string.Format("预检通过（{0}:{1}），开始串行发起连接…", host, port));
                 PurgeOldBatchFiles();
 
                 while (task.HasPending())
@@ -184,19 +184,19 @@ namespace ShortcutToolkit.Services
                     if (task.CancelRequested)
                     {
                         CloseAll(task);
-                        ui_pong(onFinished, string.Format("已取消批量连接，并关闭本次已打开的 {0} 个窗口。", task.Windows.Count));
+                        Report(onFinished, string.Format("已取消批量连接，并关闭本次已打开的 {0} 个窗口。", task.Windows.Count));
                         return;
                     }
                     var index = task.Launched + 1;
                     var total = task.Count;
                     if (index > 1)
                     {
-                        var re = ProbeTcp(host, port, 1500);
-                        if (!re.ok)
+                        var recheck = ProbeTcp(host, port, 1500);
+                        if (!recheck.ok)
                         {
-                            ui_pong(onFailed, string.Format(
+                            Report(onFailed, string.Format(
                                 "第 {0} 个连接发起前检测到 {1}:{2} —— {3}\r\n已立即终止后续连接任务（本次已打开 {4} 个窗口保留）。",
-                                index, host, port, re.error, task.Launched));
+                                index, host, port, recheck.error, task.Launched));
                             return;
                         }
                     }
@@ -209,19 +209,19 @@ namespace ShortcutToolkit.Services
                     }
                     catch (Exception ex)
                     {
-                        ui_pong(onFailed, string.Format(
+                        Report(onFailed, string.Format(
                             "第 {0} 个连接启动失败：{1}\r\n已立即终止后续连接任务。", index, ex.Message));
                         return;
                     }
                     if (proc == null)
                     {
-                        ui_pong(onFailed, "无法启动远程桌面客户端（mstsc.exe），请确认系统包含远程桌面客户端。");
+                        Report(onFailed, "无法启动远程桌面客户端（mstsc.exe），请确认系统包含远程桌面客户端。");
                         return;
                     }
                     lock (task.Windows) { task.Windows.Add(proc); }
                     task.Launched = index;
                     var launchedAt = DateTime.UtcNow;
-                    ui_pong(onProgress, string.Format("第 {0}/{1} 个连接窗口已启动（{2}:{3}）", index, total, host, port));
+                    Report(onProgress, string.Format("第 {0}/{1} 个连接窗口已启动（{2}:{3}）", index, total, host, port));
 
                     var waited = 0;
                     while (waited < task.IntervalMs)
@@ -229,7 +229,7 @@ namespace ShortcutToolkit.Services
                         if (task.CancelRequested)
                         {
                             CloseAll(task);
-                            ui_pong(onFinished, string.Format("已取消批量连接，并关闭本次已打开的 {0} 个窗口。", task.Windows.Count));
+                            Report(onFinished, string.Format("已取消批量连接，并关闭本次已打开的 {0} 个窗口。", task.Windows.Count));
                             return;
                         }
                         Thread.Sleep(200);
@@ -237,7 +237,7 @@ namespace ShortcutToolkit.Services
                         var failed = CheckWindowsFailed(task, proc);
                         if (failed != null)
                         {
-                            ui_pong(onFailed, string.Format(
+                            Report(onFailed, string.Format(
                                 "第 {0} 个连接失败：{1}\r\n已立即终止后续 {2} 个连接任务（本次已打开 {3} 个窗口保留）。",
                                 index, failed, Math.Max(0, total - index), Math.Max(0, task.Launched - 1)));
                             return;
@@ -246,14 +246,14 @@ namespace ShortcutToolkit.Services
                     var failedAfter = CheckWindowsFailed(task, proc);
                     if (failedAfter != null)
                     {
-                        ui_pong(onFailed, string.Format(
+                        Report(onFailed, string.Format(
                             "第 {0} 个连接失败：{1}\r\n已立即终止后续 {2} 个连接任务（本次已打开 {3} 个窗口保留）。",
                             index, failedAfter, Math.Max(0, total - index), Math.Max(0, task.Launched - 1)));
                         return;
                     }
                     if (task.AutoSkipSession && !task.CancelRequested)
                     {
-                        ui_pong(onProgress, string.Format("第 {0}/{1} 个：正在模拟按键跳过会话选择…", index, total));
+                        Report(onProgress, string.Format("第 {0}/{1} 个：正在模拟按键跳过会话选择…", index, total));
                         AutoSkipSessionSelect(task, proc, index, launchedAt);
                     }
                 }
@@ -261,7 +261,7 @@ namespace ShortcutToolkit.Services
                 if (task.CancelRequested)
                 {
                     CloseAll(task);
-                    ui_pong(onFinished, string.Format("已取消批量连接，并关闭本次已打开的 {0} 个窗口。", task.Windows.Count));
+                    Report(onFinished, string.Format("已取消批量连接，并关闭本次已打开的 {0} 个窗口。", task.Windows.Count));
                     return;
                 }
 
@@ -274,7 +274,7 @@ namespace ShortcutToolkit.Services
                         if (task.CancelRequested)
                         {
                             CloseAll(task);
-                            ui_pong(onFinished, "已取消自动关闭等待，并关闭本次批量窗口。");
+                            Report(onFinished, "已取消自动关闭等待，并关闭本次批量窗口。");
                             return;
                         }
                         Thread.Sleep(200);
@@ -282,23 +282,23 @@ namespace ShortcutToolkit.Services
                         if (secLeft != lastShown)
                         {
                             lastShown = secLeft;
-                            ui_pong(onProgress, string.Format(
+                            Report(onProgress, string.Format(
                                 "全部 {0} 个连接已启动，约 {1} 秒后自动关闭本次批量打开的所有窗口…", task.Count, secLeft));
                         }
                     }
                     CloseAll(task);
-                    ui_pong(onFinished, string.Format(
+                    Report(onFinished, string.Format(
                         "全部 {0} 个连接已启动并保持 15 秒，现已自动关闭本次批量窗口。", task.Count));
                 }
                 else
                 {
-                    ui_pong(onFinished, string.Format(
+                    Report(onFinished, string.Format(
                         "批量连接完成：已成功启动 {0} 个独立 RDP 窗口（{1}:{2}）。", task.Count, host, port));
                 }
             }
             catch (Exception ex)
             {
-                ui_pong(onFailed, "批量连接发生未预期错误：" + ex.Message);
+                Report(onFailed, "批量连接发生未预期错误：" + ex.Message);
             }
             finally
             {
@@ -308,9 +308,9 @@ namespace ShortcutToolkit.Services
 
         internal static string PickHost(ServerEntry s)
         {
-            var ex = s.Extra ?? new Dictionary<string, object>();
-            var isNetcom = ex.ContainsKey("defaultLine")
-                && string.Equals(ex["defaultLine"]?.ToString(), "netcom", StringComparison.OrdinalIgnoreCase);
+            var extra = s.Extra ?? new Dictionary<string, object>();
+            var isNetcom = extra.ContainsKey("defaultLine")
+                && string.Equals(extra["defaultLine"]?.ToString(), "netcom", StringComparison.OrdinalIgnoreCase);
             if (isNetcom && !Net35.IsWhite(s.Host2)) return s.Host2;
             return s.Host ?? "";
         }
@@ -446,7 +446,7 @@ namespace ShortcutToolkit.Services
                 if (!ForceForeground(main)) return;
                 PressKey(VK_HOME);
                 for (int i = 1; i < index; i++) PressKey(VK_DOWN);
-                PressKey(VK_RETURN_BYTE);
+                PressKey(VK_RETURN);
             }
             catch { }
         }
@@ -468,7 +468,7 @@ namespace ShortcutToolkit.Services
                     var main = WaitMainWindow(p, 1500);
                     if (main == IntPtr.Zero) continue;
                     if (!ForceForeground(main)) continue;
-                    PressKey(VK_RETURN_BYTE);
+                    PressKey(VK_RETURN);
                 }
                 catch { }
             }
@@ -506,13 +506,13 @@ namespace ShortcutToolkit.Services
             {
                 var currentFg = GetForegroundWindow();
                 if (currentFg == hWnd) return true;
-                uint fgThreadId;
+                uint fgProcessId;
                 var curThreadId = GetCurrentThreadId();
-                uint fgThreadR = GetWindowThreadProcessId(GetForegroundWindow(), out fgThreadId);
+                uint fgThreadId = GetWindowThreadProcessId(GetForegroundWindow(), out fgProcessId);
                 var attached = false;
-                if (fgThreadR != 0 && fgThreadR != curThreadId)
+                if (fgThreadId != 0 && fgThreadId != curThreadId)
                 {
-                    attached = AttachThreadInput(curThreadId, fgThreadR, true);
+                    attached = AttachThreadInput(curThreadId, fgThreadId, true);
                 }
                 try
                 {
@@ -526,7 +526,7 @@ namespace ShortcutToolkit.Services
                 }
                 finally
                 {
-                    if (attached) AttachThreadInput(curThreadId, fgThreadR, false);
+                    if (attached) AttachThreadInput(curThreadId, fgThreadId, false);
                 }
                 return GetForegroundWindow() == hWnd;
             }

@@ -18,9 +18,9 @@ namespace ShortcutToolkit.Services
         {
             try
             {
-                using (var view = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
+                using (var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
                 {
-                    var v = view?.GetValue("MachineGuid") as string;
+                    var v = regKey?.GetValue("MachineGuid") as string;
                     if (!Net35.IsWhite(v)) return v.Trim().Replace("-", "").ToLowerInvariant();
                 }
             }
