@@ -399,7 +399,7 @@ namespace ShortcutToolkit.Forms
                     row.Tag = plan;
                 }
                 ColorRows();
-                if (report) Log(string.Format("LF引擎：已为 {0} 个分区按基准公式分配端口，起始基准 {1}（每区间隔 {2}）。", _batchGrid.Rows.Count, start, 1000));
+                if (report) Log(string.Format("LF引擎：已为 {0} 个分区按基准公式分配端口，起始基准 {1}（每区间隔 {2}）。", _batchGrid.Rows.Count, start, LfKaiquPortService.ZoneSpacing));
             }
             else
             {

@@ -585,7 +585,7 @@ namespace ShortcutToolkit.Services
             try
             {
                 if (ui == null || ui.IsDisposed) return;
-                if (ui.InvokeRequired) ui.BeginInvoke((Action)a);
+                if (ui.InvokeRequired) ui.BeginInvoke(a);
                 else a();
             }
             catch { }

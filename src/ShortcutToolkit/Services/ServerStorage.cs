@@ -43,7 +43,7 @@ namespace ShortcutToolkit.Services
                 try { return HexToBytes(File.ReadAllText(keyFile).Trim()); } catch { }
             }
             var key = new byte[32];
-            System.Security.Cryptography.RandomNumberGenerator.Create().GetBytes(key);
+            RandomNumberGenerator.Create().GetBytes(key);
             File.WriteAllText(keyFile, BitConverter.ToString(key).Replace("-", "").ToLowerInvariant());
             return key;
         }
@@ -96,7 +96,7 @@ namespace ShortcutToolkit.Services
         }
         internal static string Encrypt(string plain, byte[] key = null)
         {
-            using (var aes = System.Security.Cryptography.Aes.Create())
+            using (var aes = Aes.Create())
             {
                 aes.Key = key ?? GetCryptoKey();
                 aes.GenerateIV();
@@ -115,7 +115,7 @@ namespace ShortcutToolkit.Services
             if (parts.Length != 2) return "";
             var iv = HexToBytes(parts[0]);
             var data = HexToBytes(parts[1]);
-            using (var aes = System.Security.Cryptography.Aes.Create())
+            using (var aes = Aes.Create())
             {
                 aes.Key = key ?? GetCryptoKey();
                 aes.IV = iv;
